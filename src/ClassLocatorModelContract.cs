@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace GarbeTix
+{
+    /// <summary>
+    /// Describes where one model's files and its label list are located.
+    /// </summary>
+    public sealed record ClassLocatorModelContract(
+        string ActiveModelFolder,
+        string InferenceFolder,
+        string ModelPath,
+        string TokenizerPath,
+        string ConfigPath,
+        System.Collections.Generic.IReadOnlyList<string> Labels,
+        string BenchmarkManifestPath
+    );
+}
