@@ -1,4 +1,3 @@
-using CECommon.Utility;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

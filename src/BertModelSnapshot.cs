@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using CECommon.Resources;
 using CECommon.Structures;
 
 namespace GarbeTix;

@@ -4,8 +4,7 @@
 #pragma warning disable IDE0130
 #pragma warning disable S2259
 
-using MelbeTor.Return;
-using MelbeTor.Structures;
+using CECommon.Structures;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using System.Runtime.CompilerServices;

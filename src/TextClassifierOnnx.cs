@@ -1,7 +1,3 @@
-using GarbeTix.Onnx;
-
-using CECommon.Scanning;
-
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 
@@ -15,8 +11,6 @@ using System.Text.Json;
 using System.Runtime.CompilerServices;
 
 using Tokenizers.DotNet;
-
-using MyNormalizer = GarbeTix.Normalizer;
 
 namespace GarbeTix;
 
