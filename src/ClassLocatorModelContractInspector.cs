@@ -134,7 +134,7 @@ public static class ClassLocatorModelContractInspector
         {
             using var document = JsonDocument.Parse(File.ReadAllText(contract.BenchmarkManifestPath));
             if (document.RootElement.TryGetProperty("trainingDocuments", out var value) &&
-                value.TryGetInt32(out var count) && count >= 0)
+                value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var count) && count >= 0)
             {
                 return count;
             }
