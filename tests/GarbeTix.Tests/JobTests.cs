@@ -1,5 +1,3 @@
-using CECommon.Structures;
-
 namespace GarbeTix.Tests;
 
 /// <summary>One test for each job the library offers, joined as a calling program joins it.</summary>
@@ -136,13 +134,16 @@ public class JobTests
     }
 
     [Fact]
-    public void Job14_OneModelSharesOneClassifier()
+    public void Job14_SnapshotsOfOneModelShareOneClassifier()
     {
-        var options = BertModelSettings.Load(SampleRoot.Shipped, ShippedFolder);
-        using var first = BertOnnxSessionPool.Acquire(options, null!, 0);
-        using var second = BertOnnxSessionPool.Acquire(BertModelSettings.Load(SampleRoot.Shipped, ShippedFolder), null!, 0);
-        Assert.Same(first.Resource, second.Resource);
+        // The snapshot keeps its pool lease private; the test reads the classifier it holds.
+        static TextClassifierBertOnnx ClassifierOf(BertModelSnapshot snapshot) =>
+            ((RetainedResourceCache<TextClassifierBertOnnx>.Lease)typeof(BertModelSnapshot)
+                .GetField("lease", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(snapshot)!).Resource;
+        var first = new BertModelSnapshot(SampleRoot.Shipped, "active");
+        using var second = new BertModelSnapshot(SampleRoot.Shipped, "active");
+        Assert.Same(ClassifierOf(first), ClassifierOf(second));
         first.Dispose();
-        Assert.Equal("Invoice", second.Resource.ClassifyText("invoice")[0].DocumentType);
+        Assert.Equal("Invoice", second.Predict("invoice")[0].DocumentType);
     }
 }
