@@ -46,6 +46,12 @@ public static class NativeDependencyPreloader
             var missingRequired = new List<string>();
             foreach (var fileName in RequiredVisualCppRuntimeFiles)
             {
+                // The x86 Visual C++ runtime has no VCRUNTIME140_1.dll; only 64-bit code uses it.
+                if (fileName == "VCRUNTIME140_1.dll" && RuntimeInformation.ProcessArchitecture == Architecture.X86)
+                {
+                    continue;
+                }
+
                 var runtimePath = FindSystemRuntimeFile(fileName);
                 if (runtimePath is null)
                 {

@@ -175,6 +175,9 @@ namespace GarbeTix
 				}
 				catch (Exception ex)
 				{
+					// A session created before the failure is closed, so a retry does not leave it open.
+					_session?.Dispose();
+					_session = null;
 					progress?.Report(new ProgressMessage(
 						"Failed to initialize TextClassifierBertOnnx: " + ex.Message,
 						processId, ProgressTypes.Error));
@@ -234,6 +237,8 @@ namespace GarbeTix
 
 			lock (_inferenceLock)
 			{
+				// A disposal that ran while this batch waited for the lock has closed the session.
+				ObjectDisposedException.ThrowIf(_disposed, this);
 				try
 				{
 					var documentResults = texts
@@ -390,9 +395,9 @@ namespace GarbeTix
 		{
 			lock (_lock)
 			{
-				_referenceCount--;
-				// The count is reset to 0, so extra releases cannot drive it negative. They are
+				// The count stops at 0, so extra releases cannot drive it negative. They are
 				// harmless once the instance is gone.
+				_referenceCount = Math.Max(0, _referenceCount - 1);
 				if (_referenceCount <= 0 && _instance != null)
 				{
 					_instance.DisposeInternal(progress, processId);
@@ -857,6 +862,10 @@ namespace GarbeTix
 			{
 				lock (_inferenceLock)
 				{
+					// The instance is marked disposed before the session and tokenizer close, even
+					// if closing them throws. A batch waiting for this lock, and every later call,
+					// therefore fails with ObjectDisposedException instead of retrying.
+					_disposed = true;
 					this._session?.Dispose();
 					((IDisposable?)this._tokenizer)?.Dispose();
 				}
@@ -870,9 +879,6 @@ namespace GarbeTix
 					progress?.Report(new ProgressMessage("Error during disposal: " + ex.Message, processId, ProgressTypes.Error));
 			}
 
-			// The instance is marked disposed even if closing the session or tokenizer threw.
-			// Later calls therefore fail with ObjectDisposedException instead of retrying.
-			_disposed = true;
 			_isInitialized = false;
 		}
 

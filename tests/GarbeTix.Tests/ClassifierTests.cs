@@ -191,6 +191,22 @@ public class ClassifierTests
         classifier.Dispose();
         Assert.Throws<ObjectDisposedException>(() => classifier.Initialize());
         Assert.Throws<ObjectDisposedException>(() => classifier.ClassifyTexts(["invoice"]));
+
+        // A batch that waits for the inference lock while the classifier is disposed stops there.
+        var waited = new TextClassifierBertOnnx(new TextClassifierOnnxOptions { LocalModelPath = ShippedOnnx });
+        Assert.True(waited.Initialize());
+        object inferenceLock = typeof(TextClassifierBertOnnx)
+            .GetField("_inferenceLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(waited)!;
+        Exception? failure = null;
+        var batch = new Thread(() => failure = Record.Exception(() => waited.ClassifyText("invoice")));
+        lock (inferenceLock)
+        {
+            batch.Start();
+            SpinWait.SpinUntil(() => batch.ThreadState == ThreadState.WaitSleepJoin);
+            waited.Dispose();
+        }
+        batch.Join();
+        Assert.IsType<ObjectDisposedException>(failure);
     }
 
     [Fact]

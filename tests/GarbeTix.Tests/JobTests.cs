@@ -113,6 +113,14 @@ public class JobTests
             TextClassifierBertOnnx.ReleaseInstance();
         }
         Assert.Throws<ObjectDisposedException>(() => classifier.ClassifyText("invoice"));
+
+        // A release past the last one leaves the next shared instance to its holders.
+        TextClassifierBertOnnx.ReleaseInstance();
+        var again = TextClassifierBertOnnx.GetInstance(new TextClassifierOnnxOptions { LocalModelPath = Path.Combine(ShippedFolder, "onnx") });
+        TextClassifierBertOnnx.GetInstance();
+        TextClassifierBertOnnx.ReleaseInstance();
+        try { Assert.NotEmpty(again.ClassifyText("invoice")); }
+        finally { TextClassifierBertOnnx.ReleaseInstance(); }
     }
 
     [Fact]
