@@ -100,7 +100,8 @@ public class JobTests
     [Fact]
     public void Job11_ClassifierIsUsedDirectly()
     {
-        var classifier = TextClassifierBertOnnx.GetInstance(new TextClassifierOnnxOptions { LocalModelPath = Path.Combine(ShippedFolder, "onnx") });
+        var options = new TextClassifierOnnxOptions { LocalModelPath = Path.Combine(ShippedFolder, "onnx") };
+        var classifier = TextClassifierBertOnnx.GetInstance(options);
         try
         {
             Assert.True(classifier.Initialize());
@@ -116,7 +117,7 @@ public class JobTests
 
         // A release past the last one leaves the next shared instance to its holders.
         TextClassifierBertOnnx.ReleaseInstance();
-        var again = TextClassifierBertOnnx.GetInstance(new TextClassifierOnnxOptions { LocalModelPath = Path.Combine(ShippedFolder, "onnx") });
+        var again = TextClassifierBertOnnx.GetInstance(options);
         TextClassifierBertOnnx.GetInstance();
         TextClassifierBertOnnx.ReleaseInstance();
         try { Assert.NotEmpty(again.ClassifyText("invoice")); }
