@@ -867,7 +867,7 @@ namespace GarbeTix
 					// therefore fails with ObjectDisposedException instead of retrying.
 					_disposed = true;
 					this._session?.Dispose();
-					((IDisposable?)this._tokenizer)?.Dispose();
+					this._tokenizer?.Dispose();
 				}
 
 				if (_options.VerboseLogging)
