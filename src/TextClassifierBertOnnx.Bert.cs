@@ -296,9 +296,9 @@ namespace GarbeTix
 			}
 		}
 
-		private List<ClassificationResultOnnx> BuildClassificationResults(float[] meanLogits)
+		private List<ClassificationResultOnnx> BuildClassificationResults(float[] pooledLogits)
 		{
-			int labelCount = meanLogits.Length;
+			int labelCount = pooledLogits.Length;
 			// With UnknownClass and UnknownClassEnergy, the __unknown__ output is treated as a
 			// real class. It is exempt from active-label masking, can win the arg-max, and is
 			// hidden from the returned list.
@@ -308,7 +308,7 @@ namespace GarbeTix
 			// softmax. UnknownClass keeps the dedicated unknown output.
 			if (_options.ActiveLabels != null && _options.ActiveLabels.Count > 0 && this._id2Label != null)
 			{
-				for (int label = 0; label < meanLogits.Length; label++)
+				for (int label = 0; label < pooledLogits.Length; label++)
 				{
 					if (this._id2Label.TryGetValue(label, out string? labelName)
 						&& !_options.ActiveLabels.Contains(labelName)
@@ -317,7 +317,7 @@ namespace GarbeTix
 						// -1e9 rather than negative infinity keeps Max, LogSumExp and Softmax
 						// finite. After softmax the masked label's probability is effectively
 						// zero. This writes into the pooled array in place.
-						meanLogits[label] = -1e9f;
+						pooledLogits[label] = -1e9f;
 					}
 				}
 			}
@@ -327,14 +327,14 @@ namespace GarbeTix
 			if (this._options.BestT > 0 && this._options.BestT != 1.0)
 			{
 				float temperature = (float)this._options.BestT;
-				for (int label = 0; label < meanLogits.Length; label++)
-					meanLogits[label] /= temperature;
+				for (int label = 0; label < pooledLogits.Length; label++)
+					pooledLogits[label] /= temperature;
 			}
 
 			// Energy is the log-sum-exp of the scaled logits. Larger values mean higher total
 			// logit mass, and the energy gates accept values at or above the threshold.
-			double energy = LogSumExp(meanLogits);
-			float[] probabilities = Softmax(meanLogits);
+			double energy = LogSumExp(pooledLogits);
+			float[] probabilities = Softmax(pooledLogits);
 			int topIndex = Enumerable.Range(0, labelCount)
 				.OrderByDescending(index => probabilities[index])
 				.First();
