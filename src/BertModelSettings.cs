@@ -15,7 +15,7 @@ public static class BertModelSettings
     public static TextClassifierOnnxOptions Load(string modelRoot, string modelFolder)
     {
         var contract = ClassLocatorModelContractInspector.InspectActiveModelFolder(modelFolder);
-        ClassLocatorModelContractInspector.ValidateLabels(contract, contract.Labels.Where(l => l != "__unknown__"));
+        ClassLocatorModelContractInspector.ValidateLabels(contract, contract.Labels.Where(l => l != ClassLocatorModelContractInspector.UnknownLabel));
         string onnxFolder = Path.Combine(modelFolder, "onnx");
         var benchmark = LoadBenchmarkInferenceOptions(modelFolder);
         var settings = new LegacySettings();
