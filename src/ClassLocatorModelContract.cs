@@ -11,7 +11,7 @@ namespace GarbeTix
         string ModelPath,
         string TokenizerPath,
         string ConfigPath,
-        System.Collections.Generic.IReadOnlyList<string> Labels,
+        IReadOnlyList<string> Labels,
         string BenchmarkManifestPath
     );
 }
